@@ -1,0 +1,5 @@
+using ReactiveUI;
+
+namespace Keysight.SmartInstaller.ViewModels;
+
+public class ViewModelBase : ReactiveObject;

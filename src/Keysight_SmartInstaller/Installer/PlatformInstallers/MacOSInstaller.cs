@@ -1,0 +1,5 @@
+namespace Keysight.SmartInstaller.PlatformInstallers;
+
+public class MacOSInstaller : LinuxInstaller
+{
+}

@@ -1,0 +1,9 @@
+using System.Xml.Serialization;
+
+namespace Keysight.SmartInstaller.Models.Manifest;
+
+public class PrepareUninstall
+{
+    [XmlElement(ElementName = "Action")]
+    public List<ActionElement> Actions { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Keysight.SmartInstaller;
+
+public enum Format
+{
+    Generic,
+    PE32,
+    PE32Plus,
+}

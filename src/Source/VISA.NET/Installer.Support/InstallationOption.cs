@@ -1,0 +1,8 @@
+namespace Keysight.SmartInstaller.Models;
+
+public enum InstallationOption
+{
+    None,
+    X64,
+    X86
+}

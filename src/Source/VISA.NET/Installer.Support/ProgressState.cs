@@ -1,0 +1,11 @@
+namespace Keysight.SmartInstaller.Models;
+
+public enum ProgressState
+{
+    Indeterminate,
+
+    Failed,
+
+    Success
+
+}
