@@ -1,4 +1,5 @@
 using Avalonia;
+using Keysight.SmartInstaller.Services;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Keysight.SmartInstaller.Extensions;

@@ -1,6 +1,7 @@
 using Avalonia.Logging;
 using Keysight.SmartInstaller.Models;
 using Keysight.SmartInstaller.PlatformInstallers;
+using Keysight.SmartInstaller.Services;
 using Keysight.SmartInstaller.ViewModels;
 using Keysight.SmartInstaller.ViewModels.Pages;
 using Microsoft.Extensions.DependencyInjection;
@@ -52,6 +53,7 @@ public static class ServiceCollectionExtensions
         parser.AllOptions.Add("verbose", 'v', false, "Verbose output on errors.");
         parser.AllOptions.Add("option", 'o', true, "Any option to enable.");
         parser.AllOptions.Add("bitness", 'b', true, "Bitness to install, can be either 'x64' or 'x86'.");
+        parser.AllOptions.Add("clean", 'c', false, "Remove an existing installation completely before installing.");
         
         var arguments = parser.Parse(Environment.GetCommandLineArgs().Skip(1).ToArray());
         

@@ -11,7 +11,7 @@ using ReactiveUI;
 
 namespace Keysight.SmartInstaller.Views;
 
-public class LicenseView : ReactiveUserControl<LicenseViewModel>
+public partial class LicenseView : ReactiveUserControl<LicenseViewModel>
 {
     public LicenseView()
     {

@@ -6,19 +6,11 @@ using Avalonia.Media.Immutable;
 
 namespace Keysight.SmartInstaller
 {
-    public class LicenseViewer : UserControl
+    public partial class LicenseViewer : UserControl
     {
         public LicenseViewer()
         {
             InitializeComponent();
-        }
-
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }

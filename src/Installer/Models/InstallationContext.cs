@@ -89,6 +89,7 @@ public class InstallationContext
         }
 
         // by default, options already marked as default should be selected
+        Installer.Options.ForEach(option => option.Reevaluate());
 
         foreach (Option option in Installer.Options.Where(option => option.IsDefault).ToList())
             InstallConfiguration.Options.Add(option);
@@ -121,7 +122,13 @@ public class InstallationContext
                 if(option.Contains('=') && Boolean.TryParse(option.Split('=')[1],out bool value))
                 {
                     var name = option.Split('=')[0];
-                    XMLOptions.FirstOrDefault(o => o.Name == name );
+                    var selectedOption = Installer.Options.FirstOrDefault(o => o.Name == name);
+                    if (selectedOption != null)
+                    {
+                        selectedOption.IsDefault = value;
+                        if (!XMLOptions.Contains(selectedOption))
+                            XMLOptions.Add(selectedOption);
+                    }
                     continue;
                 }
             }
@@ -161,7 +168,10 @@ public class InstallationContext
             {
                 Option? selectedOption = Installer.Options.FirstOrDefault(o => o.Name == option);
                 if (selectedOption != null)
+                {
+                    selectedOption.IsDefault = true;
                     InstallConfiguration.Options.Add(selectedOption);
+                }
             }
         }
     }

@@ -13,6 +13,7 @@ using Keysight.SmartInstaller.Helpers;
 using Keysight.SmartInstaller.Models;
 using Keysight.SmartInstaller.Models.Manifest;
 using Microsoft.Win32;
+using NuGet.Versioning;
 using MsBox.Avalonia.Enums;
 
 namespace Keysight.SmartInstaller.PlatformInstallers;

@@ -7,19 +7,11 @@ using ReactiveUI;
 
 namespace Keysight.SmartInstaller.Views;
 
-public class PreOptionsView : ReactiveUserControl<PreOptionsViewModel>
+public partial class PreOptionsView : ReactiveUserControl<PreOptionsViewModel>
 {
     public PreOptionsView()
     {
         this.WhenActivated(_ => { });
         InitializeComponent();
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

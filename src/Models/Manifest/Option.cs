@@ -17,7 +17,7 @@ public class Option
 
     private Dictionary<string, bool> context = new()
     {
-        ["IsNotX86"] = !RuntimeInformation.OSArchitecture.Equals(Architecture.X86)
+        ["IsNotX86"] = !RuntimeInformation.OSArchitecture.Equals(System.Runtime.InteropServices.Architecture.X86)
     };
 
     public Option()

@@ -52,7 +52,7 @@ namespace Keysight.SmartInstaller.ViewModels.Pages
 
             this.WhenActivated(disposables =>
             {
-                this.IsCleanInstallation = context.InstallConfiguration.Clean;
+                this.IsCleanInstallation = context.InstallConfiguration.Clean || context.InstallConfiguration.ExistingInstallation is null;
                 string? existingPath = context.InstallConfiguration.ExistingInstallation?.Location;
                 if (!this.IsCleanInstallation && existingPath is not null)
                 {

@@ -8,9 +8,11 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input.Platform;
 using Avalonia.Logging;
+using Avalonia.Threading;
 using Keysight.SmartInstaller.Helpers;
 using Keysight.SmartInstaller.Models;
 using Keysight.SmartInstaller.PlatformInstallers;
+using Keysight.SmartInstaller.Services;
 using MsBox.Avalonia.Enums;
 using ReactiveUI;
 using System.Reactive.Disposables;
@@ -66,6 +68,52 @@ public class InstallViewModel : PageViewModelBase
     {
         get => _description;
         set => this.RaiseAndSetIfChanged(ref _description, value);
+    }
+
+    public InstallViewModel(InstallationContext context, InstallService installService, IPlatformInstaller platformInstaller, ILogSink log)
+    {
+        _context = context;
+        _installService = installService;
+        _uninstalling = context.InstallConfiguration.IsUninstall;
+        Log = log;
+        LogMessages = new ObservableCollection<LogMessage>();
+        SelectedMessages = new ObservableCollection<LogMessage>();
+        CopyCommand = ReactiveCommand.CreateFromTask(CopyToClipboardAsync);
+
+        var name = context.Installer.Name;
+        Title = _uninstalling ? $"Uninstalling {name}" : $"Installing {name}";
+        Description = _uninstalling
+            ? $"Please wait while Setup uninstalls {name} from your computer."
+            : $"Please wait while Setup installs {name} on your computer.";
+        Status = _uninstalling ? "Uninstalling..." : "Installing...";
+
+        platformInstaller.LogHeader = message => Dispatcher.UIThread.Post(() => LogHeader(message));
+        platformInstaller.LogInfo = message => Dispatcher.UIThread.Post(() => LogInfo(message));
+        platformInstaller.LogError = message => Dispatcher.UIThread.Post(() => LogError(message));
+        platformInstaller.LogWarning = message => Dispatcher.UIThread.Post(() => LogWarning(message));
+
+        this.WhenActivated(disposables =>
+        {
+            RunAsync();
+            Disposable.Create(() => { }).DisposeWith(disposables);
+        });
+    }
+
+    private async void RunAsync()
+    {
+        try
+        {
+            await Task.Run(_installService.Run);
+            Success();
+        }
+        catch (Exception exception)
+        {
+            Fail(exception);
+            if (exception is DotNetInstallException)
+                ManualInstallDotnet();
+        }
+
+        Completed?.Invoke(this, EventArgs.Empty);
     }
 
     public async void ManualInstallDotnet()

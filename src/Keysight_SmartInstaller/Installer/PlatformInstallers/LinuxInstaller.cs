@@ -123,7 +123,7 @@ public class LinuxInstaller : PlatformInstallerBase
                     #!/bin/sh
                     echo "Installing system wide packages"
                     export PATH={ShellQuote(Environment.GetEnvironmentVariable("PATH") ?? "")}
-                    {ShellQuote(executable)} {string.Join(' ', arguments.Select(ShellQuote))}
+                    {ShellQuote(executable)} {string.Join(' ', arguments)}
                     echo "Correcting permissions in installation folder"
                     chown -R {userInfo.UserId}:{userInfo.GroupId} {ShellQuote(executableDir ?? "")}
                     """;
@@ -171,6 +171,8 @@ public class LinuxInstaller : PlatformInstallerBase
         {
             throw new Exception("Could not install .NET");
         }
+
+        PatchRcFile();
     }
 
     // Retrieve or guess the dotnet path

@@ -101,6 +101,7 @@ public class OptionsViewModel : PageViewModelBase
 
             Architectures = context.Installer.OpenTap.Select(tap => new Architecture(tap.Architecture, false)).ToList();
             Architectures[0].IsChecked = true;
+            this.RaisePropertyChanged(nameof(MultipleArchitectures));
 
             GroupedOptionsList = context.Installer.Options
                 .GroupBy(o => o.Group)
@@ -129,12 +130,16 @@ public class OptionsViewModel : PageViewModelBase
             {
                 context.InstallConfiguration.Options =
                     GroupedOptionsList.SelectMany(g => g.Options).ToList();
+                context.InstallConfiguration.InstallationOption =
+                    Enum.Parse<InstallationOption>(Architectures.First(a => a.IsChecked).Name, true);
             }).DisposeWith(disposables);
         });
         
         this.WhenAnyValue(x => x.CleanInstall).Subscribe(clean =>
         {
             context.InstallConfiguration.Clean = clean;
+            if (IsUninstall)
+                CanNavigateNext = clean;
         });
     }
 }

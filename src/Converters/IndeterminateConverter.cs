@@ -1,0 +1,18 @@
+using System.Globalization;
+using Avalonia.Data.Converters;
+using Keysight.SmartInstaller.Models;
+
+namespace Keysight.SmartInstaller.Converters;
+
+public class IndeterminateConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        return value is ProgressState.Indeterminate;
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        throw new NotSupportedException();
+    }
+}
