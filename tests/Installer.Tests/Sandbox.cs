@@ -28,8 +28,7 @@ public sealed class Sandbox : IDisposable
 
     public Sandbox()
     {
-        // A desktop has the folder for .desktop entries.
-        Directory.CreateDirectory(Path.GetDirectoryName(Shortcut)!);
+        Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "pkexec") + ":" + _path);
         Directory.SetCurrentDirectory(Root);

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -94,7 +95,7 @@ public class WizardTests
         install.SelectedMessages.Add(install.LogMessages.Single(m => m.Message == "Installed Drivers version 2.0.0"));
         install.CopyCommand.Execute(null);
         Dispatcher.UIThread.RunJobs();
-        Assert.Equal("Installed Drivers version 2.0.0" + Environment.NewLine, window.Clipboard!.GetTextAsync().Result);
+        Assert.Equal("Installed Drivers version 2.0.0" + Environment.NewLine, window.Clipboard!.TryGetTextAsync().Result);
     }
 
     [AvaloniaFact]

@@ -95,6 +95,7 @@ public class LinuxInstaller : PlatformInstallerBase
                                    Terminal=false
                                    """;
 
+                Directory.CreateDirectory(Path.GetDirectoryName(GetShortcutInstallPath(startMenuShortcut))!);
                 File.WriteAllText(GetShortcutInstallPath(startMenuShortcut), desktopFile);
             }
         }
