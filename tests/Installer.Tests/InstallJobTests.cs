@@ -70,6 +70,19 @@ public class InstallJobTests
     }
 
     [Fact]
+    public void Uninstall_ThroughPkexecRemovesTheFolderWhoseNameHasASpace()
+    {
+        using var sandbox = new Sandbox();
+        sandbox.Run("--dest", sandbox.Destination);
+        // A folder in the way of NeedsRootToDelete's trial rename sends the removal through pkexec.
+        Directory.CreateDirectory(sandbox.Destination + ".testdelete");
+
+        sandbox.Run("--uninstall");
+
+        Assert.False(Directory.Exists(sandbox.Destination));
+    }
+
+    [Fact]
     public void Quiet_InstallsWithoutWindowAndLogsToTheStartFolder()
     {
         using var sandbox = new Sandbox();
@@ -128,5 +141,16 @@ public class InstallJobTests
         Assert.Contains("<Package Name=\"Drivers\"", File.ReadAllText("privileged.TapImage"));
         Assert.DoesNotContain("Core", File.ReadAllText("privileged.TapImage"));
         Assert.Contains("Installing system wide packages", sandbox.Log);
+    }
+
+    [Fact]
+    public void PrivilegedPackages_GoIntoADestinationWithADollarSign()
+    {
+        using var sandbox = new Sandbox();
+        var destination = Path.Combine(sandbox.Root, "Lab$Tools");
+
+        sandbox.Run("--dest", destination, "-o", "Drivers");
+
+        Assert.True(File.Exists(Path.Combine(destination, "Packages", "Drivers", "package.xml")));
     }
 }

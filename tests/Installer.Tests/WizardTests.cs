@@ -135,6 +135,12 @@ public class WizardTests
         Find<CheckBox>(options, "Drivers").IsChecked = true;
         Next(main);
         Shows<DestinationView>(window, main);
+        main.NavigatePreviousCommand.Execute(null);
+        options = Shows<OptionsView>(window, main);
+        Assert.True(Find<RadioButton>(options, "x86").IsChecked);
+        Assert.True(Find<CheckBox>(options, "Drivers").IsChecked);
+        Next(main);
+        Shows<DestinationView>(window, main);
 
         var configuration = services.GetRequiredService<InstallationContext>().InstallConfiguration;
         Assert.Equal(InstallationOption.X86, configuration.InstallationOption);
@@ -162,6 +168,21 @@ public class WizardTests
         var destination = Shows<DestinationView>(window, main).GetVisualDescendants().OfType<TextBox>().Single();
         Assert.False(destination.IsEnabled);
         Assert.Equal(sandbox.Destination, destination.Text);
+    }
+
+    [AvaloniaFact]
+    public void PreOptions_KeepTheConfiguredDestination()
+    {
+        using var sandbox = new Sandbox();
+        var services = sandbox.Services("--dest", sandbox.Destination);
+        services.GetRequiredService<PreOptionsViewModel>();
+        Assert.Equal(sandbox.Destination, services.GetRequiredService<InstallationContext>().InstallConfiguration.Destination);
+
+        // An installation of the configured bitness, while the command line asks for another one.
+        sandbox.Run("--dest", sandbox.Destination);
+        services = sandbox.Services("--bitness", "x86");
+        services.GetRequiredService<PreOptionsViewModel>();
+        Assert.Equal(sandbox.Destination, services.GetRequiredService<InstallationContext>().InstallConfiguration.Destination);
     }
 
     [AvaloniaFact]

@@ -48,7 +48,7 @@ static bool Is64Bit => IntPtr.Size == 8;
                 string expectedError = "Received an unexpected EOF or 0 bytes from the transport stream.";
                 if (ex.InnerException is IOException startEx && startEx.Message.Contains(expectedError))
                 {
-                    webClient.DownloadFile(url.Replace("https://", "http://"), installerFilePath);
+                    webClient.DownloadFile(url, installerFilePath);
                 }
                 else
                 {
@@ -264,7 +264,7 @@ static bool Is64Bit => IntPtr.Size == 8;
         {
             Version = displayVersion,
             Location = installLocation,
-            Bitness = Enum.Parse<InstallationOption>(bitnessString!, true),
+            Bitness = Enum.TryParse(bitnessString, true, out InstallationOption bitness) ? bitness : InstallationOption.None,
             Architecture = context.InstallConfiguration.InstallationOption.ToString(),
             UninstallString = uninstallString!
         };

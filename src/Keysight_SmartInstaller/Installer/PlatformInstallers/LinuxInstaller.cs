@@ -124,7 +124,7 @@ public class LinuxInstaller : PlatformInstallerBase
                     #!/bin/sh
                     echo "Installing system wide packages"
                     export PATH={ShellQuote(Environment.GetEnvironmentVariable("PATH") ?? "")}
-                    {ShellQuote(executable)} {string.Join(' ', arguments)}
+                    {ShellQuote(executable)} "$@"
                     echo "Correcting permissions in installation folder"
                     chown -R {userInfo.UserId}:{userInfo.GroupId} {ShellQuote(executableDir ?? "")}
                     """;
@@ -134,7 +134,7 @@ public class LinuxInstaller : PlatformInstallerBase
         File.WriteAllText(tmpFilePath, data);
         File.SetUnixFileMode(tmpFilePath, Perm755);
 
-        return base.StartProcess("pkexec", [tmpFilePath], runPrivileged, targetDir);
+        return base.StartProcess("pkexec", [$"\"{tmpFilePath}\"", ..arguments], runPrivileged, targetDir);
     }
 
     // Wraps a value in single quotes so the shell passes it on as one literal word.
@@ -289,7 +289,7 @@ public class LinuxInstaller : PlatformInstallerBase
             {
                 if (NeedsRootToDelete(location))
                 {
-                    var args = new List<string> {"rm", "-rf", "--", location};
+                    var args = new List<string> {"rm", "-rf", "--", $"\"{location}\""};
                     var status = StartProcess("pkexec", args, false, null!);
                     if (status != 0)
                         throw new InstallerException(

@@ -99,11 +99,14 @@ public class OptionsViewModel : PageViewModelBase
 
             var trimmer = new Regex(@"\s\s+");
 
-            Architectures = context.Installer.OpenTap.Select(tap => new Architecture(tap.Architecture, false)).ToList();
-            Architectures[0].IsChecked = true;
+            if (Architectures.Count == 0)
+            {
+                Architectures = context.Installer.OpenTap.Select(tap => new Architecture(tap.Architecture, false)).ToList();
+                Architectures[0].IsChecked = true;
+            }
             this.RaisePropertyChanged(nameof(MultipleArchitectures));
 
-            GroupedOptionsList = context.Installer.Options
+            GroupedOptionsList ??= context.Installer.Options
                 .GroupBy(o => o.Group)
                 .Select(g => new GroupedOptions
                 {

@@ -55,6 +55,7 @@ public class PreOptionsViewModel : PageViewModelBase
 
     public PreOptionsViewModel(InstallationContext context)
     {
+        Destination = context.InstallConfiguration.Destination;
         BitnessDifference = context.BitnessDifference;
         if (!BitnessDifference)
         {
