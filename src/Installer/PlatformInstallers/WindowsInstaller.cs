@@ -179,9 +179,9 @@ static bool Is64Bit => IntPtr.Size == 8;
                 if (!context.InstallConfiguration.Quiet)
                 {
                     if (DialogHelper.CreateDialog(
+                            dialogTitle,
                             $"{kbName} Update for Universal C Runtime is not installed. This could cause issues running OpenTAP.\n" +
                             $"Do you want to download this update?",
-                            dialogTitle,
                             ButtonEnum.YesNo).GetAwaiter().GetResult() == ButtonResult.Yes)
                     {
                         var file = Path.Combine(
