@@ -22,15 +22,15 @@ public static class ProcessHelpers
     /// <param name="stderrCallback">Function to call for every line of stderr. If null, stdoutCallback is used</param>
     /// <param name="createNoWindow">Set to true to start the process without creating a window.</param>
     /// <param name="workingDir">The working directory to start the process in.</param>
-    /// <param name="CleanOutput">Set to true to pass each line of stdout on without its trailing \r or \n.</param>
+    /// <param name="cleanOutput">Set to true to pass each line of stdout on without its trailing \r or \n.</param>
     /// <returns>The exit code of the process.</returns>
     public static int Exec(string path, string args, Action<string>? stdoutCallback = null,
-        Action<string>? stderrCallback = null, string? workingDir = null, bool createNoWindow = true, bool CleanOutput = false)
+        Action<string>? stderrCallback = null, string? workingDir = null, bool createNoWindow = true, bool cleanOutput = false)
     {
         if (RunningProcess != null)
             throw new Exception("Cannot run two processes simultaneously.");
 
-        if (CleanOutput && stdoutCallback != null)
+        if (cleanOutput && stdoutCallback != null)
         {
             var callback = stdoutCallback;
             stdoutCallback = line => callback(line.TrimEnd('\r', '\n'));

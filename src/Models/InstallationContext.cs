@@ -115,7 +115,7 @@ public class InstallationContext
         if (Arguments.Contains("option"))
         {
             Argument givenOptions = Arguments.GetOrDefault("option")!;
-            var XMLOptions = InstallConfiguration.Options;
+            var configuredOptions = InstallConfiguration.Options;
             
             foreach (var option in givenOptions.Values)
             {
@@ -126,8 +126,8 @@ public class InstallationContext
                     if (selectedOption != null)
                     {
                         selectedOption.IsDefault = value;
-                        if (!XMLOptions.Contains(selectedOption))
-                            XMLOptions.Add(selectedOption);
+                        if (!configuredOptions.Contains(selectedOption))
+                            configuredOptions.Add(selectedOption);
                     }
                     continue;
                 }

@@ -191,8 +191,8 @@ public class LinuxInstaller : PlatformInstallerBase
             Path.Combine("/", "usr", "local", "share", "dotnet", "x64"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dotnet")
         };
-        var path2 = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':', StringSplitOptions.RemoveEmptyEntries);
-        possibleFolders.AddRange(path2);
+        var pathFolders = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':', StringSplitOptions.RemoveEmptyEntries);
+        possibleFolders.AddRange(pathFolders);
 
         foreach (var folder in possibleFolders)
         {
@@ -211,7 +211,7 @@ public class LinuxInstaller : PlatformInstallerBase
                         {
                             found = true;
                         }
-                    }, CleanOutput: true);
+                    }, cleanOutput: true);
                     if (found)
                     {
                         if (folder != "")

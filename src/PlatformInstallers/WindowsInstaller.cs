@@ -46,7 +46,7 @@ static bool Is64Bit => IntPtr.Size == 8;
             catch (System.Net.WebException ex)
             {
                 string expectedError = "Received an unexpected EOF or 0 bytes from the transport stream.";
-                if (ex.InnerException is IOException startEx && startEx.Message.Contains(expectedError))
+                if (ex.InnerException is IOException ioException && ioException.Message.Contains(expectedError))
                 {
                     webClient.DownloadFile(url, installerFilePath);
                 }
@@ -480,7 +480,7 @@ static bool Is64Bit => IntPtr.Size == 8;
     static bool SetDirectoryPermissionCore(string dir)
     {
         var dInfo       = new DirectoryInfo(dir);
-        var securityRule = dInfo.GetAccessControl();
+        var directorySecurity = dInfo.GetAccessControl();
         var sid         = new System.Security.Principal.SecurityIdentifier(
                               System.Security.Principal.WellKnownSidType.WorldSid, null);
 
@@ -491,7 +491,7 @@ static bool Is64Bit => IntPtr.Size == 8;
             System.Security.AccessControl.PropagationFlags.NoPropagateInherit,
             System.Security.AccessControl.AccessControlType.Allow);
 
-        securityRule.ModifyAccessRule(
+        directorySecurity.ModifyAccessRule(
             System.Security.AccessControl.AccessControlModification.Set, rule, out bool result);
         if (!result) return false;
 
@@ -503,11 +503,11 @@ static bool Is64Bit => IntPtr.Size == 8;
             System.Security.AccessControl.PropagationFlags.InheritOnly,
             System.Security.AccessControl.AccessControlType.Allow);
 
-        securityRule.ModifyAccessRule(
+        directorySecurity.ModifyAccessRule(
             System.Security.AccessControl.AccessControlModification.Add, rule, out result);
         if (!result) return false;
 
-        dInfo.SetAccessControl(securityRule);
+        dInfo.SetAccessControl(directorySecurity);
         return true;
     }
 

@@ -91,18 +91,18 @@ public class MainWindowViewModel : ViewModelBase, IActivatableViewModel
         set => this.RaiseAndSetIfChanged(ref _isUnpacked, value);
     }
 
-    private WindowIcon appIcon;
+    private WindowIcon _appIcon;
     public WindowIcon AppIcon
     {
-    	get => appIcon;
-        set => this.RaiseAndSetIfChanged(ref appIcon, value);
+    	get => _appIcon;
+        set => this.RaiseAndSetIfChanged(ref _appIcon, value);
     }
 
-    public Bitmap sideImage;
+    private Bitmap _sideImage;
     public Bitmap SideImage
     {
-    	get => sideImage;
-        set => this.RaiseAndSetIfChanged(ref sideImage, value);
+    	get => _sideImage;
+        set => this.RaiseAndSetIfChanged(ref _sideImage, value);
     }
 
     public ViewModelActivator Activator { get; }

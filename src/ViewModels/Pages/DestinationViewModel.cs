@@ -75,14 +75,14 @@ namespace Keysight.SmartInstaller.ViewModels.Pages
 
         public async void SelectPath(InstallationContext context)
         {
-            var myWindow = (Application.Current?.ApplicationLifetime as
+            var lifetime = (Application.Current?.ApplicationLifetime as
                 IClassicDesktopStyleApplicationLifetime);
-            if (myWindow == null)
+            if (lifetime == null)
             {
                 throw new Exception("Can't find application lifetime");
             }
 
-            var topLevel = TopLevel.GetTopLevel(myWindow.MainWindow);
+            var topLevel = TopLevel.GetTopLevel(lifetime.MainWindow);
             if (topLevel == null)
             {
                 throw new Exception("Can't find application top level window");
