@@ -138,7 +138,7 @@ public static class ProcessHelpers
 
         while (true)
         {
-            int count = p.StandardOutput.Read(buf, 0, 256);
+            int count = p.StandardOutput.Read(buf, 0, buf.Length);
 
             if ((count > 0 || !p.HasExited))
             {
@@ -159,7 +159,7 @@ public static class ProcessHelpers
                         {
                             if (offset >= count)
                             {
-                                count = p.StandardOutput.Read(buf, 0, 256);
+                                count = p.StandardOutput.Read(buf, 0, buf.Length);
                                 offset = 0;
                                 i = 0;
                             }

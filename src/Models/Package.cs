@@ -19,10 +19,8 @@ public class Package
 
     public static Package? FromXml(string path)
     {
-        string file = path;
-
-        if (File.Exists(file))
-            using (Stream s = File.OpenRead(file))
+        if (File.Exists(path))
+            using (Stream s = File.OpenRead(path))
             if (new XmlSerializer(typeof(Package)).Deserialize(s) is Package t)
                 return t;
 

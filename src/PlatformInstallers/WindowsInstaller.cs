@@ -386,7 +386,7 @@ static bool Is64Bit => IntPtr.Size == 8;
                 return 0;
             }
             return ProcessHelpers.Exec(
-                                existingTapPath!,
+                                existingTapPath,
                                 $"image install \"{imageFile}\" --non-interactive",
                                 LogInfo,
                                 LogError,

@@ -191,7 +191,7 @@ public class MainWindowViewModel : ViewModelBase, IActivatableViewModel
                 quiet = await DialogHelper.CreateDialog("Installer is already running",
                     $"{_context.Installer.Name} has detected that an installer is already running.\n\nPlease close the installer now, " +
                     "then click OK to continue, or Cancel to exit.", ButtonEnum.OkCancel) ==
-                        MsBox.Avalonia.Enums.ButtonResult.Cancel;
+                        ButtonResult.Cancel;
             
             if (!quiet) continue;
             
@@ -235,7 +235,7 @@ public class MainWindowViewModel : ViewModelBase, IActivatableViewModel
                 $"Setup is not complete. If you exit now, the program will not be installed." +
                 $"\n\nYou may run Setup again at another time to complete the installation." +
                 $"\n\nExit Setup?", ButtonEnum.YesNo) !=
-                MsBox.Avalonia.Enums.ButtonResult.Yes)
+                ButtonResult.Yes)
                 return;
         ProcessHelpers.Abort();
         SmartInstallerLock.ReleaseMutex();
