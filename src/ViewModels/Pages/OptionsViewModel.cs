@@ -129,7 +129,7 @@ public class OptionsViewModel : PageViewModelBase
                     }).ToList()
                 }).ToList();
             
-            System.Reactive.Disposables.Disposable.Create(() =>
+            Disposable.Create(() =>
             {
                 context.InstallConfiguration.Options =
                     GroupedOptionsList.SelectMany(g => g.Options).ToList();
