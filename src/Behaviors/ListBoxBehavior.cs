@@ -61,8 +61,8 @@ namespace Keysight.SmartInstaller.Behaviors
                     var clipboard = TopLevel.GetTopLevel(listBox)?.Clipboard;
                     if (clipboard != null)
                     {
-                        await clipboard.SetTextAsync(sb.ToString());
                         e.Handled = true;
+                        await clipboard.SetTextAsync(sb.ToString());
                     }
                 }
             }

@@ -143,7 +143,10 @@ public static class ProcessHelpers
             if ((count > 0 || !p.HasExited))
             {
                 if (count <= 0)
+                {
                     Thread.Sleep(20);
+                    continue;
+                }
 
                 // All this loop does is to search for \n etc. within the buffer once read.
                 int i = 0;

@@ -46,6 +46,7 @@ public class InstallationContext
         {
             _log.Log(LogEventLevel.Error, "Main", this, ex.Message);
             _log.Log(LogEventLevel.Debug, "Main", this, ex.ToString());
+            throw;
         }
     }
 
@@ -170,7 +171,8 @@ public class InstallationContext
                 if (selectedOption != null)
                 {
                     selectedOption.IsDefault = true;
-                    InstallConfiguration.Options.Add(selectedOption);
+                    if (!InstallConfiguration.Options.Contains(selectedOption))
+                        InstallConfiguration.Options.Add(selectedOption);
                 }
             }
         }

@@ -430,13 +430,13 @@ public class LinuxInstaller : PlatformInstallerBase
         var startInfo = new ProcessStartInfo
         {
             FileName = "getent",
-            Arguments = $"passwd {usernameOrUserId}",
+            ArgumentList = { "passwd", usernameOrUserId },
             RedirectStandardOutput = true
         };
 
         var process = Process.Start(startInfo);
         var output = process?.StandardOutput.ReadToEnd();
-        if (output is null)
+        if (string.IsNullOrEmpty(output))
             return null;
 
         var parts = output.TrimEnd().Split(':');

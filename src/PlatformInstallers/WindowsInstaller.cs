@@ -73,7 +73,7 @@ static bool Is64Bit => IntPtr.Size == 8;
             stream.CopyTo(outputStream);
         }
 
-        RegistryKey? key = Registry.LocalMachine.CreateSubKey(GetUninstallKey(context));
+        using RegistryKey? key = Registry.LocalMachine.CreateSubKey(GetUninstallKey(context));
 
         if (key is null)
             throw new Exception("Failed to register application in Add/Remove Programs.");
@@ -190,7 +190,7 @@ static bool Is64Bit => IntPtr.Size == 8;
                         LogInfo($"Downloading {kbName} Chain Update to '{file}'.");
                         using var webClient = new System.Net.WebClient();
                         webClient.DownloadFile(
-                            Is64Bit
+                            Environment.Is64BitOperatingSystem
                                 ? "https://download.microsoft.com/download/1/1/5/11565A9A-EA09-4F0A-A57E-520D5D138140/Windows6.1-KB2999226-x64.msu"
                                 : "https://download.microsoft.com/download/4/F/E/4FE73868-5EDD-4B47-8B33-CE1BB7B2B16A/Windows6.1-KB2999226-x86.msu",
                             file

@@ -179,9 +179,10 @@ public class MainWindowViewModel : ViewModelBase, IActivatableViewModel
     }
 
     private static readonly Mutex SmartInstallerLock = new(false, "OpenTAP SmartInstaller Lock");
+    private bool _hasInstallerLock;
     private async void LockInstallerSession()
     {
-        while (!SmartInstallerLock.WaitOne(0))
+        while (!(_hasInstallerLock = SmartInstallerLock.WaitOne(0)))
         {
             if (IsUninstall)
                 break;
@@ -238,7 +239,8 @@ public class MainWindowViewModel : ViewModelBase, IActivatableViewModel
                 ButtonResult.Yes)
                 return;
         ProcessHelpers.Abort();
-        SmartInstallerLock.ReleaseMutex();
+        if (_hasInstallerLock)
+            SmartInstallerLock.ReleaseMutex();
         _resourceExtractor.Cleanup();
         Environment.Exit(0);
     }

@@ -50,6 +50,10 @@ public class CommandLineTests
         Assert.Equal("Unknown arguments: --bogus", unknown.Error.Trim());
         Assert.NotEqual(0, missing.ExitCode);
         Assert.Equal("Missing arguments: dest", missing.Error.Trim());
+
+        var bitness = sandbox.RunProgram("--quiet", "--bitness", "x63");
+        Assert.Equal(1, bitness.ExitCode);
+        Assert.Equal("'bitness' argument could not be parsed: x63", bitness.Error.Trim());
     }
 
     [Fact]
@@ -77,6 +81,9 @@ public class CommandLineTests
         Assert.Equal("/opt/suite", configuration.Destination);
         Assert.Equal(InstallationOption.X86, configuration.InstallationOption);
         Assert.True(configuration.Quiet && configuration.Verbose && configuration.Clean);
+
+        // An option that is selected by default and named again is selected once.
+        Assert.Single(sandbox.Services("-o", "Editor").GetRequiredService<InstallationContext>().InstallConfiguration.Options);
     }
 
     [Fact]

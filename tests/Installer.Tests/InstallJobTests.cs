@@ -127,6 +127,17 @@ public class InstallJobTests
     }
 
     [Fact]
+    public void Action_ThatClosesItsOutputBeforeItEndsIsReadToTheEnd()
+    {
+        using var sandbox = new Sandbox();
+        sandbox.EditConfiguration("echo Configured the sample test suite", "printf '\\nConfigured'; exec &gt;&amp;-; sleep 1");
+
+        sandbox.Run("--dest", sandbox.Destination);
+
+        Assert.Contains("Configured", sandbox.Log);
+    }
+
+    [Fact]
     public void Images_ChoosePackagesByBitnessAndPrivilege()
     {
         using var sandbox = new Sandbox();

@@ -13,7 +13,7 @@ public class PackageSpecifier
     public string GetPackageCacheName()
     {
         return Name + (Version is not null ? "." + Version : "") +
-               (this.Architecture != "AnyCPU" ? "." + this.Architecture : "") +
+               (this.Architecture is not null && this.Architecture != "AnyCPU" ? "." + this.Architecture : "") +
                (!string.IsNullOrEmpty(OS) && OS != "Windows" ? "." + OS : "") + ".TapPackage";
     }
 }
